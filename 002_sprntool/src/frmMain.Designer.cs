@@ -876,6 +876,7 @@ namespace sprntool
             this.lvwSPrnIcons.TabIndex = 1;
             this.lvwSPrnIcons.UseCompatibleStateImageBehavior = false;
             this.lvwSPrnIcons.View = System.Windows.Forms.View.Details;
+            this.lvwSPrnIcons.ItemActivate += new System.EventHandler(this.lvwSPrnIcons_ItemActivate);
             this.lvwSPrnIcons.SelectedIndexChanged += new System.EventHandler(this.lvwSPrnIcons_SelectedIndexChanged);
             // 
             // columnHeader3

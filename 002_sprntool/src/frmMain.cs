@@ -94,7 +94,7 @@ namespace sprntool
 
             ChangeSPrnControls();
             if ((update_path != null) && STM32Bootloader.IsValidCodeUpdate
-                (update_path, ref _update_version))
+                (update_path, out _update_version))
             {
                 _auto_update = true;
                 Text += " [автоматическое обновление]";
@@ -2230,8 +2230,8 @@ namespace sprntool
                     {
                         Marshal.Copy(ln, 0, bmp_ptr, ln.Length);
                         // Moves the bitmap pointer by ln.Length per row, which assumes the bitmap
-                        // stride equals hdr.w bytes. ToInt32 limits this to 32-bit addresses.
-                        bmp_ptr = (IntPtr)(bmp_ptr.ToInt32() + ln.Length);
+                        // stride equals hdr.w bytes. ToInt64 keeps 64-bit addresses whole.
+                        bmp_ptr = (IntPtr)(bmp_ptr.ToInt64() + ln.Length);
                         j++;
                         n_lines++;
                     }
@@ -3099,7 +3099,7 @@ namespace sprntool
             uint xprn_type = 0;
             string path = valUpdatePath.Text;
             bool is_font = STM32Bootloader.IsValidFontUpdate(path);
-            if (_auto_update || is_font || STM32Bootloader.IsValidCodeUpdate(path, ref _update_version))
+            if (_auto_update || is_font || STM32Bootloader.IsValidCodeUpdate(path, out _update_version))
             {
                 if (is_font || CheckUpdateVersion(_update_version))
                 {
