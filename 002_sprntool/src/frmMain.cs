@@ -432,10 +432,10 @@ namespace sprntool
             {
                 // A copy of the packed buffer is written to icons.bin in the icon folder. Failures
                 // are ignored so that they never block the transfer. _icon_folder is set only when
-                // icons were added from a folder.
-                string bin_path = Path.Combine(_icon_folder, "icons.bin");
+                // icons were added from a folder; without it no copy is written.
                 try
                 {
+                    string bin_path = Path.Combine(_icon_folder, "icons.bin");
                     using (BinaryWriter br_ico = new BinaryWriter(
                         new FileStream(bin_path, FileMode.Create, FileAccess.Write,
                         FileShare.Read)))
@@ -459,6 +459,8 @@ namespace sprntool
                         ee.Message), "Загрузка пиктограмм в БПУ", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
+            else
+                EndBlockingOp();
         }
         #endregion
         #endregion
