@@ -36,6 +36,16 @@ namespace sprn.Tests
         public string output { get { lock (_output) return _output.ToString(); } }
 
         /// <summary>
+        /// The stand-in's output arrives apart from its replies: waits until text shows up in it.
+        /// </summary>
+        public string WaitForOutput(string text)
+        {
+            for (int i = 0; i < 100 && !output.Contains(text); i++)
+                Thread.Sleep(50);
+            return output;
+        }
+
+        /// <summary>
         /// Starts a stand-in on dir/port and waits until it listens.
         /// </summary>
         public Process Start(string port, string tag, StringBuilder output)

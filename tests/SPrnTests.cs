@@ -82,7 +82,7 @@ namespace sprn.Tests
             var sprn = Printer();
             Assert.Equal(SPrnCmd.SPRN_STATUS_OK, Op.Run(n => sprn.BeginPrintTicket(ProgramResource("ticket"), 2, n)).Item1);
             Assert.Equal(SPrnCmd.SPRN_STATUS_OK, Op.Run(n => sprn.BeginPrintTicket(ProgramResource("ticket_ipt"), 1, n)).Item1);
-            string output = _fx.output;
+            string output = _fx.WaitForOutput("ТЕСТОВЫЙ ЧЕК ИПТ");
             Assert.Equal(2, output.Split(new[] { "ТЕСТОВЫЙ БИЛЕТ" }, StringSplitOptions.None).Length - 1);
             Assert.Contains("ТЕСТОВЫЙ ЧЕК ИПТ", output);
         }
@@ -94,7 +94,7 @@ namespace sprn.Tests
             var data = new List<byte> { 0, SPrnCmd.SPRN_ESC, (byte)'l' };
             data.AddRange(Encoding.ASCII.GetBytes("LOG RECORD 42\n"));
             Assert.Equal(SPrnCmd.SPRN_STATUS_OK, Op.Run(n => sprn.BeginPrintLog(data.ToArray(), 1, n)).Item1);
-            Assert.Contains("LOG RECORD 42", _fx.output);
+            Assert.Contains("LOG RECORD 42", _fx.WaitForOutput("LOG RECORD 42"));
         }
 
         [Fact]
@@ -285,7 +285,7 @@ namespace sprn.Tests
 
             var sprn = Printer();
             Assert.Equal(SPrnCmd.SPRN_STATUS_OK, Op.Run(n => sprn.BeginFlashUpdate(path, false, 0, null, n)).Item1);
-            Assert.Contains("UPDATE FONT 600", _fx.output);
+            Assert.Contains("UPDATE FONT 600", _fx.WaitForOutput("UPDATE FONT 600"));
         }
 
         [Fact]
