@@ -31,7 +31,7 @@ namespace sprn.Tests
 
 		private static T Field<T>(Form f, string name)
 		{
-			return (T) f.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+			return (T) typeof(frmAddPicture).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
 		}
 
 		/// <summary>
