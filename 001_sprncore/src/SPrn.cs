@@ -245,20 +245,8 @@ namespace sprncore {
         }
 
         public void BeginGridLst (EndOpNotify end_notify) {
-            BeginOp (true, (out object param) => {
-                param = null;
-                byte[] reply;
-                byte st = Exchange (SPrnCmd.SPRN_GRID_UPLOAD_LST, null, out reply);
-                if (!SPrnCmd.StatusOK (st)) return st;
-                if (reply.Length % GridHeader.GRID_HEADER_LEN != 0) return SPrnCmd.SPRN_STATUS_BAD_FMT;
-                var lst = new SortedList<byte, GridHeader> ();
-                for (int offs = 0; offs < reply.Length; offs += GridHeader.GRID_HEADER_LEN) {
-                    var gh = new GridHeader (reply, offs);
-                    lst [gh.id] = gh;
-                }
-                param = lst;
-                return st;
-            }, end_notify);
+            BeginOp (true, (out object param) => HeaderLst (SPrnCmd.SPRN_GRID_UPLOAD_LST, GridHeader.GRID_HEADER_LEN,
+                (data, offs) => new GridHeader (data, offs), gh => gh.id, out param), end_notify);
         }
 
         public void BeginGridUpload (byte id, EndOpNotify end_notify) {
@@ -290,20 +278,8 @@ namespace sprncore {
         }
 
         public void BeginIconLst (EndOpNotify end_notify) {
-            BeginOp (true, (out object param) => {
-                param = null;
-                byte[] reply;
-                byte st = Exchange (SPrnCmd.SPRN_ICON_LST, null, out reply);
-                if (!SPrnCmd.StatusOK (st)) return st;
-                if (reply.Length % IconHeader.ICON_HEADER_LEN != 0) return SPrnCmd.SPRN_STATUS_BAD_FMT;
-                var lst = new SortedList<byte, IconHeader> ();
-                for (int offs = 0; offs < reply.Length; offs += IconHeader.ICON_HEADER_LEN) {
-                    var ih = new IconHeader (reply, offs);
-                    lst [ih.id] = ih;
-                }
-                param = lst;
-                return st;
-            }, end_notify);
+            BeginOp (true, (out object param) => HeaderLst (SPrnCmd.SPRN_ICON_LST, IconHeader.ICON_HEADER_LEN,
+                (data, offs) => new IconHeader (data, offs), ih => ih.id, out param), end_notify);
         }
 
         public void BeginIconUpload (byte id, EndOpNotify end_notify) {
@@ -479,6 +455,24 @@ namespace sprncore {
                 }
             }
             return SPrnCmd.StatusOK (st) ? SPrnCmd.SPRN_STATUS_TIMEOUT : st;
+        }
+
+        /// <summary>
+        /// Reads the 24-byte headers that cmd gives back to back into a list sorted by id.
+        /// </summary>
+        private byte HeaderLst<T> (byte cmd, int header_len, Func<byte[], int, T> parse, Func<T, byte> id, out object param) {
+            param = null;
+            byte[] reply;
+            byte st = Exchange (cmd, null, out reply);
+            if (!SPrnCmd.StatusOK (st)) return st;
+            if (reply.Length % header_len != 0) return SPrnCmd.SPRN_STATUS_BAD_FMT;
+            var lst = new SortedList<byte, T> ();
+            for (int offs = 0; offs < reply.Length; offs += header_len) {
+                T header = parse (reply, offs);
+                lst [id (header)] = header;
+            }
+            param = lst;
+            return st;
         }
 
         private byte FindRfid () {
