@@ -29,9 +29,9 @@ namespace sprn.Tests
 			File.Delete(_pic);
 		}
 
-		private static T Field<T>(Form f, string name)
+		private static T Field<T>(Form f, string name, Type type = null)
 		{
-			return (T) typeof(frmAddPicture).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+			return (T) (type ?? typeof(frmAddPicture)).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
 		}
 
 		/// <summary>
@@ -88,6 +88,20 @@ namespace sprn.Tests
 			{
 				Assert.True(AcceptsNr(f, 9));
 				Assert.False(AcceptsNr(f, 5));
+			}
+		}
+
+		[Fact]
+		public void SPrnNumberDialogGivesTheNumberOnOK()
+		{
+			using (var f = new sprncore.frmSPrnNumber(1))
+			{
+				Assert.Equal(0u, f.number);
+				Field<NumericUpDown>(f, "valNumber", typeof(sprncore.frmSPrnNumber)).Value = 1234;
+				typeof(sprncore.frmSPrnNumber).GetMethod("btnOK_Click", BindingFlags.NonPublic | BindingFlags.Instance)
+					.Invoke(f, new object[] { Field<Button>(f, "btnOK", typeof(sprncore.frmSPrnNumber)), EventArgs.Empty });
+				Assert.Equal(1234u, f.number);
+				Assert.Equal(DialogResult.OK, f.DialogResult);
 			}
 		}
 	}
