@@ -197,14 +197,12 @@ namespace sprncore {
                 int nr_sectors = MifareMetrics.GetNrSectors (_rfid_type);
                 int stx = -1, etx = -1;
                 for (int sector = MifareMetrics.RFID_USER_DATA_FIRST_SECTOR; sector < nr_sectors && etx < 0; ++sector) {
-                    var raw = new MemoryStream ();
-                    st = ReadSector (_rfid_type, sector, raw);
+                    int start = (int) data.Length;
+                    st = ReadSector (_rfid_type, sector, data);
                     if (!SPrnCmd.StatusOK (st)) return st;
-                    int len = (int) raw.Length;
-                    if (_rfid_type != RfidType.MIFARE_ULTRALIGHT) len -= MifareMetrics.RFID_BLOCK_SIZE;
-                    data.Write (raw.GetBuffer (), 0, len);
+                    if (_rfid_type != RfidType.MIFARE_ULTRALIGHT) data.SetLength (data.Length - MifareMetrics.RFID_BLOCK_SIZE);
                     byte[] buf = data.GetBuffer ();
-                    for (int i = (int) data.Length - len; i < data.Length && etx < 0; ++i) {
+                    for (int i = start; i < data.Length && etx < 0; ++i) {
                         if (stx < 0 && buf [i] == MifareMetrics.RFID_USER_DATA_STX) stx = i;
                         else if (stx >= 0 && buf [i] == MifareMetrics.RFID_USER_DATA_ETX) etx = i;
                     }
