@@ -293,13 +293,23 @@ namespace sprn.Tests
         {
             Assert.Throws<InvalidOperationException>(() => new SPrn(null).BeginGetStatus(null));
 
-            var sprn = Printer();
-            var done = new System.Threading.ManualResetEventSlim();
-            sprn.BeginRfidRead(RfidType.MIFARE_1K, 0, 15, (st, p) => done.Set());
-            Assert.True(sprn.busy);
-            Assert.Throws<InvalidOperationException>(() => sprn.BeginGetStatus(null));
-            Assert.True(done.Wait(30000));
-            Assert.False(sprn.busy);
+            // On a stand-in that does not answer the operation lasts the reply timeout.
+            Process silent = _fx.Start("ttyUSB9", null, new StringBuilder());
+            try
+            {
+                Process.Start("kill", "-STOP " + silent.Id).WaitForExit();
+                var sprn = new SPrn(null) { dev_name = "ttyUSB9" };
+                var done = new System.Threading.ManualResetEventSlim();
+                sprn.BeginRfidRead(RfidType.MIFARE_1K, 0, 15, (st, p) => done.Set());
+                Assert.True(sprn.busy);
+                Assert.Throws<InvalidOperationException>(() => sprn.BeginGetStatus(null));
+                Assert.True(done.Wait(30000));
+                Assert.False(sprn.busy);
+            }
+            finally
+            {
+                PrinterFixture.Stop(silent);
+            }
         }
 
         [Fact]
