@@ -256,8 +256,16 @@ namespace sprn.Tests
             string path = Path.Combine(_fx.dir, "code.bin");
             byte[] code = new byte[1000];
             new byte[] { 0x05, 0x23, 0x01, (byte)'U' }.CopyTo(code, 428);
-            File.WriteAllBytes(path, code);
+            code[500] = 0x5A;
+            uint crc = (uint)typeof(STM32Bootloader).GetMethod("Crc32ForFlash", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { code });
+            BitConverter.GetBytes(crc).CopyTo(code, 432);
             uint version;
+            // A body that no longer matches its stored checksum is refused.
+            code[500] ^= 1;
+            File.WriteAllBytes(path, code);
+            Assert.False(STM32Bootloader.IsValidCodeUpdate(path, out version));
+            code[500] ^= 1;
+            File.WriteAllBytes(path, code);
             Assert.True(STM32Bootloader.IsValidCodeUpdate(path, out version));
 
             var sprn = Printer();

@@ -101,6 +101,10 @@ namespace sprncore
                 {
                     return false;
                 }
+                if (!CheckUpdateCrc(path))
+                {
+                    return false;
+                }
                 using (FileStream fs = File.OpenRead(path))
                 {
                     byte[] buff = new byte[4];
