@@ -32,8 +32,9 @@ namespace sprn.Tests
                 for (int y = 0; y < h; y++)
                 {
                     // Runs, repeated rows, ESC bytes and noise, so that every code of CompressGrid is used.
+                    // The repeated rows end in a byte that differs from the run before it.
                     if (y < 8)
-                        for (int i = 0; i < row.Length; i++) row[i] = (byte)(i < 6 ? 0x00 : 0x1B);
+                        for (int i = 0; i < row.Length; i++) row[i] = (byte)(i < 6 ? 0x00 : i < 7 ? 0x1B : 0x55);
                     else
                         rnd.NextBytes(row);
                     Marshal.Copy(row, 0, (IntPtr)(bd.Scan0.ToInt64() + y * bd.Stride), row.Length);
@@ -50,6 +51,8 @@ namespace sprn.Tests
                     var grid = (byte[])typeof(frmMain).GetField("_grid_bmp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
                     var packed = (byte[])Call(form, "CompressGrid", grid);
                     Assert.True(packed.Length < 24 + w / 8 * h);
+                    // The eight equal rows are stored once, then repeated 7 times (ESC 'L' 7).
+                    Assert.Contains("1B-4C-07", BitConverter.ToString(packed));
                     using (var unpacked = (Bitmap)Call(form, "DecompressGrid", packed))
                     {
                         Assert.Equal(original.Size, unpacked.Size);

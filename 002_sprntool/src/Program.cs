@@ -46,7 +46,11 @@ namespace sprntool
 			{
 				// Any failure above, not only a missing mutex, leads here and starts a new
 				// instance.
-				_singleton_mtx = new Mutex(true, SPRN_MTX_NAME);
+				bool created;
+				_singleton_mtx = new Mutex(true, SPRN_MTX_NAME, out created);
+				// Another instance that created the mutex after the check above runs instead.
+				if (!created)
+					return;
 				
 				Application.EnableVisualStyles();
 				Application.SetCompatibleTextRenderingDefault(false);

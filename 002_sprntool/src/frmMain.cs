@@ -460,7 +460,10 @@ namespace sprntool
                 }
             }
             else
+            {
                 EndBlockingOp();
+                _sprn.dev_name = null;
+            }
         }
         #endregion
         #endregion
@@ -850,9 +853,13 @@ namespace sprntool
                         }
                         n = 0;
                         // The byte that broke the run is not consumed here; stepping i_curr back
-                        // makes the next pass start a new run with it.
+                        // makes the next pass start a new run with it, and end the row if it is the
+                        // row's last byte.
                         if (c != current)
+                        {
                             i_curr--;
+                            end_line = false;
+                        }
                     }
                     else
                         n++;
@@ -1404,6 +1411,7 @@ namespace sprntool
             catch (Exception e)
             {
                 EndBlockingOp();
+                _sprn.dev_name = null;
                 MessageBox.Show(this, String.Format("Невозможно начать печать контрольной ленты: {0}",
                     e.Message), "Печать контрольной ленты", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -2287,8 +2295,9 @@ namespace sprntool
                 {
                     using (Bitmap bmp = DecompressGrid(param as Byte[]))
                     {
-                        if (bmp != null)
-                            bmp.Save(_grid_upload_path, ifmt);
+                        if (bmp == null)
+                            throw new Exception("Неверный формат данных разметки.");
+                        bmp.Save(_grid_upload_path, ifmt);
                     }
                     _nr_grids_read++;
                     if (_glp != null)
@@ -2298,7 +2307,8 @@ namespace sprntool
                         ListViewItem item = lvwSPrnGrids.Items[_nr_grids_read];
                         Byte grid_id = GridHeader.NrToId(int.Parse(item.Text));
                         string path = Path.Combine(_grid_upload_dir, item.SubItems[1].Text);
-                        BeginGridUpload(grid_id, path);
+                        if (!BeginGridUpload(grid_id, path) && (_glp != null))
+                            _glp.End(DialogResult.Cancel);
                     }
                     else
                     {
@@ -2724,7 +2734,8 @@ namespace sprntool
                         ListViewItem item = lvwSPrnIcons.Items[_nr_icons_read];
                         Byte icon_id = IconHeader.NrToId(int.Parse(item.Text));
                         string path = Path.Combine(_icon_upload_dir, item.SubItems[1].Text);
-                        BeginIconUpload(icon_id, path);
+                        if (!BeginIconUpload(icon_id, path) && (_glp != null))
+                            _glp.End(DialogResult.Cancel);
                     }
                     else
                     {
