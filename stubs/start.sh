@@ -6,14 +6,14 @@ set -eu
 cd "$(dirname "$0")/.."
 export SERIAL_DEV_DIR="${SERIAL_DEV_DIR:-/tmp/sprn-ttys}"
 mkdir -p "$SERIAL_DEV_DIR"
-dotnet build -nologo -v q 002_sprntool/sprntool.csproj
+dotnet build -nologo -v q sprntool/sprntool.csproj
 dotnet build -nologo -v q stubs/printer/sprnprinter.csproj
 mono stubs/printer/bin/Debug/net48/sprnprinter.exe "$SERIAL_DEV_DIR/ttyACM0" stubs/printer/tag1k.bin &
 printer=$!
 trap 'kill $printer 2>/dev/null' EXIT
 while [ ! -e "$SERIAL_DEV_DIR/ttyACM0" ]; do sleep 0.2; done
 if [ -n "${DISPLAY:-}" ]; then
-    mono 002_sprntool/bin/Debug/net48/sprntool.exe "$@"
+    mono sprntool/bin/Debug/net48/sprntool.exe "$@"
 else
-    xvfb-run -a mono 002_sprntool/bin/Debug/net48/sprntool.exe "$@"
+    xvfb-run -a mono sprntool/bin/Debug/net48/sprntool.exe "$@"
 fi

@@ -5,7 +5,7 @@
  *
  *   gcc -shared -fPIC -O2 -Wall -o libserial.so serial.c -lpthread
  *
- * Only the functions that 001_sprncore/src/SerialPort2.cs actually calls are
+ * Only the functions that sprncore/src/SerialPort2.cs actually calls are
  * here. POSIX termios, raw mode, poll() for all timeouts.
  *
  * Marshalling on Mono (x86-64): strings and StringBuilder are UTF-16, a C#
