@@ -198,7 +198,7 @@ namespace sprncore
                             _type = GetDeviceType(valstr);
                             // Unknown type names throw, so a parsed instance never holds an
                             // unrecognised type.
-                            if (_type == 0)
+                            if (_type == DeviceType.Unknown)
                             {
                                 throw new Exception(string.Format("Неизвестный тип устройства: '{0}'.", valstr));
                             }

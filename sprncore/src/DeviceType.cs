@@ -1,8 +1,7 @@
 namespace sprncore
 {
     /// <summary>
-    /// Device types that DeviceInfo recognises. Unknown must stay 0: DeviceInfo treats 0 as an
-    /// unrecognised type name.
+    /// Device types that DeviceInfo recognises. Unknown stands for an unrecognised type name.
     /// </summary>
     public enum DeviceType
     {

@@ -25,7 +25,7 @@ namespace sprncore
 
         public static bool IsNrValid(int nr)
         {
-            return (nr > 0 && nr <= 36);
+            return (nr > 0 && nr <= MAX_ICONS);
         }
 
         /// <summary>

@@ -173,7 +173,7 @@ namespace sprncore
 						}
 						else
 						{
-							bRet = SPrnCmd.IsValidSPrnNumber(buff, 0, 14, true);
+							bRet = SPrnCmd.IsValidSPrnNumber(buff, 0, SPrnCmd.SPRN_NUMBER_LEN, true);
 						}
 					}
 				}

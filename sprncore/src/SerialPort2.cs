@@ -227,28 +227,21 @@ namespace sprncore {
             if (name == null) return result;
 
           //Prepare:
-            int     current_pos = 0,
-                    digit_pos   = -1;
+            int     digit_pos   = -1;
 
             // Trimming removes surrounding blanks so that a trailing space does not end the final
             // digit run.
             name = name.Trim();
 
           //Search for the first digit in the name:
-            string  str = name.Trim();
-
             // Finds the start of the LAST run of digits: any non-digit resets digit_pos. "COM12"
             // gives position 3, while "COM1X" ends on a letter and gives -1.
-            for (int i = 0; i < str.Length; ++i) {
+            for (int i = 0; i < name.Length; ++i) {
                 // Char.IsDigit also accepts non-ASCII Unicode digits. TryParse below then decides
                 // whether they parse.
-                if (Char.IsDigit (str [i])) {
-                    if (digit_pos == -1) digit_pos = current_pos;
+                if (Char.IsDigit (name [i])) {
+                    if (digit_pos == -1) digit_pos = i;
                 } else digit_pos = -1;
-
-                // current_pos always equals i, so it is just the index of the character in the
-                // trimmed string.
-                ++current_pos;
             }
 
           //If found, parse the number:
