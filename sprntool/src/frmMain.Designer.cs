@@ -79,17 +79,17 @@ namespace sprntool
             this.btnIconDel = new System.Windows.Forms.Button();
             this.btnIconAdd = new System.Windows.Forms.Button();
             this.lvwIcons = new System.Windows.Forms.ListView();
-            this.columnHeader1 = new System.Windows.Forms.ColumnHeader();
-            this.columnHeader2 = new System.Windows.Forms.ColumnHeader();
+            this.colIconNr = new System.Windows.Forms.ColumnHeader();
+            this.colIconPath = new System.Windows.Forms.ColumnHeader();
             this.tabSPrnIcons = new System.Windows.Forms.TabPage();
             this.btnIconEraseAll = new System.Windows.Forms.Button();
             this.btnIconUploadAll = new System.Windows.Forms.Button();
             this.btnIconUpload = new System.Windows.Forms.Button();
             this.btnIconLst = new System.Windows.Forms.Button();
             this.lvwSPrnIcons = new System.Windows.Forms.ListView();
-            this.columnHeader3 = new System.Windows.Forms.ColumnHeader();
-            this.columnHeader4 = new System.Windows.Forms.ColumnHeader();
-            this.columnHeader5 = new System.Windows.Forms.ColumnHeader();
+            this.colIconNumber = new System.Windows.Forms.ColumnHeader();
+            this.colIconName = new System.Windows.Forms.ColumnHeader();
+            this.colIconSize = new System.Windows.Forms.ColumnHeader();
             this.tabUpdate = new System.Windows.Forms.TabPage();
             this.lblUpdateMsg = new System.Windows.Forms.Label();
             this.btnUpdate = new System.Windows.Forms.Button();
@@ -772,8 +772,8 @@ namespace sprntool
             // lvwIcons
             // 
             this.lvwIcons.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
-            this.columnHeader1,
-            this.columnHeader2});
+            this.colIconNr,
+            this.colIconPath});
             this.lvwIcons.Dock = System.Windows.Forms.DockStyle.Left;
             this.lvwIcons.FullRowSelect = true;
             this.lvwIcons.GridLines = true;
@@ -790,15 +790,15 @@ namespace sprntool
             this.lvwIcons.ItemActivate += new System.EventHandler(this.lvwIcons_ItemActivate);
             this.lvwIcons.SelectedIndexChanged += new System.EventHandler(this.lvwIcons_SelectedIndexChanged);
             // 
-            // columnHeader1
+            // colIconNr
             // 
-            this.columnHeader1.Text = "№";
-            this.columnHeader1.Width = 30;
+            this.colIconNr.Text = "№";
+            this.colIconNr.Width = 30;
             // 
-            // columnHeader2
+            // colIconPath
             // 
-            this.columnHeader2.Text = "Файл пиктограммы";
-            this.columnHeader2.Width = 402;
+            this.colIconPath.Text = "Файл пиктограммы";
+            this.colIconPath.Width = 402;
             // 
             // tabSPrnIcons
             // 
@@ -861,9 +861,9 @@ namespace sprntool
             // lvwSPrnIcons
             // 
             this.lvwSPrnIcons.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
-            this.columnHeader3,
-            this.columnHeader4,
-            this.columnHeader5});
+            this.colIconNumber,
+            this.colIconName,
+            this.colIconSize});
             this.lvwSPrnIcons.FullRowSelect = true;
             this.lvwSPrnIcons.GridLines = true;
             this.lvwSPrnIcons.HideSelection = false;
@@ -879,20 +879,20 @@ namespace sprntool
             this.lvwSPrnIcons.ItemActivate += new System.EventHandler(this.lvwSPrnIcons_ItemActivate);
             this.lvwSPrnIcons.SelectedIndexChanged += new System.EventHandler(this.lvwSPrnIcons_SelectedIndexChanged);
             // 
-            // columnHeader3
+            // colIconNumber
             // 
-            this.columnHeader3.Text = "№";
-            this.columnHeader3.Width = 30;
+            this.colIconNumber.Text = "№";
+            this.colIconNumber.Width = 30;
             // 
-            // columnHeader4
+            // colIconName
             // 
-            this.columnHeader4.Text = "Имя";
-            this.columnHeader4.Width = 242;
+            this.colIconName.Text = "Имя";
+            this.colIconName.Width = 242;
             // 
-            // columnHeader5
+            // colIconSize
             // 
-            this.columnHeader5.Text = "Размер";
-            this.columnHeader5.Width = 160;
+            this.colIconSize.Text = "Размер";
+            this.colIconSize.Width = 160;
             // 
             // tabUpdate
             // 
@@ -1104,16 +1104,16 @@ namespace sprntool
         private System.Windows.Forms.Button btnIconDel;
         private System.Windows.Forms.Button btnIconAdd;
         private System.Windows.Forms.ListView lvwIcons;
-        private System.Windows.Forms.ColumnHeader columnHeader1;
-        private System.Windows.Forms.ColumnHeader columnHeader2;
+        private System.Windows.Forms.ColumnHeader colIconNr;
+        private System.Windows.Forms.ColumnHeader colIconPath;
         private System.Windows.Forms.TabPage tabSPrnIcons;
         private System.Windows.Forms.Button btnIconEraseAll;
         private System.Windows.Forms.Button btnIconUploadAll;
         private System.Windows.Forms.Button btnIconUpload;
         private System.Windows.Forms.Button btnIconLst;
         private System.Windows.Forms.ListView lvwSPrnIcons;
-        private System.Windows.Forms.ColumnHeader columnHeader3;
-        private System.Windows.Forms.ColumnHeader columnHeader4;
-        private System.Windows.Forms.ColumnHeader columnHeader5;
+        private System.Windows.Forms.ColumnHeader colIconNumber;
+        private System.Windows.Forms.ColumnHeader colIconName;
+        private System.Windows.Forms.ColumnHeader colIconSize;
     }
 }
