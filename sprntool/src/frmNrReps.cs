@@ -26,7 +26,7 @@ namespace sprntool
 			this.Text = title;
 			// The control's minimum is 1, so a requested count below 1 is not clamped and makes
 			// the assignment throw.
-			valNrReps.Value = (decimal) nr_reps;
+			valNrReps.Value = nr_reps;
 		}
 
 
@@ -35,7 +35,7 @@ namespace sprntool
 			if (disposing && components != null) components.Dispose();
 			base.Dispose(disposing);			
 		}
-		#region " кода                                                        "
+		#region " Автоматически сгенерированный код                           "
 		private Label lblNrReps;
 		private NumericUpDown valNrReps;
 		private Button btnOK;

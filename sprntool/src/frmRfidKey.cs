@@ -191,7 +191,6 @@ namespace sprntool
 		
 		#region "Конструктор и деструктор                                    "
 		public frmRfidKey(RfidKeyType key_type, RfidKeyLocation key_location, byte[] key, bool to_be_set = true)
-			: base()
 		{
 			InitializeComponent();
 			SetData(key_type, key_location, key, to_be_set);
