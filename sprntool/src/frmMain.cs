@@ -79,7 +79,7 @@ namespace sprntool
             _sprn = new SPrn(null);
             _picture_wildcards = new string[] { "*.bmp", "*.gif", "*.jpg", "*.png" };
             _grid_bmp = new byte[256 * 1024];
-            _grids = new SortedList<byte, byte[]>(35);
+            _grids = new SortedList<byte, byte[]>(GridHeader.MAX_GRIDS);
             _grid_files = new List<FileInfo>();
             _rfid_hex_dump = new StringBuilder();
             _sprn_settings = new SPrnSettings();
@@ -140,7 +140,7 @@ namespace sprntool
         private void AdjustIconControls()
         {
             bool list_empty = lvwIcons.Items.Count == 0;
-            bool list_full = !list_empty && (lvwIcons.Items.Count >= 36);
+            bool list_full = !list_empty && (lvwIcons.Items.Count >= IconHeader.MAX_ICONS);
 
             btnIconAdd.Enabled = !list_full;
             btnIconFolder.Enabled = !list_full;
@@ -193,8 +193,8 @@ namespace sprntool
                         if (n_files > 0)
                         {
                             Array.Sort(paths, new IconNameComparer());
-                            if (n_files > 36)
-                                Array.Resize(ref paths, 36);
+                            if (n_files > IconHeader.MAX_ICONS)
+                                Array.Resize(ref paths, IconHeader.MAX_ICONS);
                             foreach (string path in paths)
                             {
                                 int nr = IconHeader.NrFromName(path);
@@ -323,17 +323,17 @@ namespace sprntool
                         throw new Exception("Высота изображения меньше допустимой.");
                     if (h > 128)
                         throw new Exception("Высота изображения больше допустимой.");
-                    int buf_pos = h * bd.Stride;
-                    if ((start + buf_pos + 24) > _icons_bmp.Length)
+                    int data_len = h * bd.Stride;
+                    if ((start + data_len + IconHeader.ICON_HEADER_LEN) > _icons_bmp.Length)
                         throw new Exception("Изображение не помещается в буфере.");
                     SPrn.WriteIconHeader(_icons_bmp, start, w, h, id, Path.GetFileName(path));
-                    Marshal.Copy(bd.Scan0, _icons_bmp, start + 24, buf_pos);
+                    Marshal.Copy(bd.Scan0, _icons_bmp, start + IconHeader.ICON_HEADER_LEN, data_len);
                     // When palette entry 0 is black, all pixel bytes are inverted so the device
                     // always receives the same bit polarity, whatever palette the file uses.
                     if (bmp.Palette.Entries[0].ToArgb() == Color.Black.ToArgb())
-                        for (int i = 0; i < buf_pos; i++)
-                            _icons_bmp[start + 24 + i] ^= 0xFF;
-                    len = buf_pos + 24;
+                        for (int i = 0; i < data_len; i++)
+                            _icons_bmp[start + IconHeader.ICON_HEADER_LEN + i] ^= 0xFF;
+                    len = data_len + IconHeader.ICON_HEADER_LEN;
                 }
             }
             catch (Exception e)
@@ -404,15 +404,14 @@ namespace sprntool
         }
 
         /// <summary>
-        /// Packs every listed icon back to back into _icons_bmp and sends the whole buffer. Here
-        /// the variable error means "all icons read"; the first icon that fails to read clears it
-        /// and stops the loop.
+        /// Packs every listed icon back to back into _icons_bmp and sends the whole buffer. The
+        /// first icon that fails to read clears all_read and stops the loop.
         /// </summary>
         private void btnLoadIcons_Click(object sender, EventArgs e)
         {
             if (lvwIcons.Items.Count == 0)
                 return;
-            bool error = true;
+            bool all_read = true;
             int total_len = 0;
             BeginBlockingOp(cbxSprnCom.Text);
             foreach (ListViewItem item in lvwIcons.Items)
@@ -425,10 +424,10 @@ namespace sprntool
                     total_len += len;
                     continue;
                 }
-                error = false;
+                all_read = false;
                 break;
             }
-            if (error)
+            if (all_read)
             {
                 // A copy of the packed buffer is written to icons.bin in the icon folder. Failures
                 // are ignored so that they never block the transfer. _icon_folder is set only when
@@ -436,11 +435,11 @@ namespace sprntool
                 try
                 {
                     string bin_path = Path.Combine(_icon_folder, "icons.bin");
-                    using (BinaryWriter br_ico = new BinaryWriter(
+                    using (BinaryWriter bw_ico = new BinaryWriter(
                         new FileStream(bin_path, FileMode.Create, FileAccess.Write,
                         FileShare.Read)))
                     {
-                        br_ico.Write(_icons_bmp, 0, total_len);
+                        bw_ico.Write(_icons_bmp, 0, total_len);
                     }
                 }
                 catch
@@ -571,7 +570,7 @@ namespace sprntool
         private void AdjustGridControls()
         {
             bool list_empty = lvwGrids.Items.Count == 0;
-            bool list_full = !list_empty && (lvwGrids.Items.Count >= 35);
+            bool list_full = !list_empty && (lvwGrids.Items.Count >= GridHeader.MAX_GRIDS);
 
             btnGridAdd.Enabled = !list_full;
             btnGridFolder.Enabled = !list_full;
@@ -626,8 +625,8 @@ namespace sprntool
                         if (n_files > 0)
                         {
                             Array.Sort(paths, new GridNameComparer());
-                            if (n_files > 35)
-                                Array.Resize(ref paths, 35);
+                            if (n_files > GridHeader.MAX_GRIDS)
+                                Array.Resize(ref paths, GridHeader.MAX_GRIDS);
                             foreach (string path in paths)
                             {
                                 int nr = GridHeader.NrFromName(path);
@@ -742,14 +741,14 @@ namespace sprntool
                     int h = bd.Height;
                     if (w != (bd.Stride * 8))
                         throw new Exception("Неверный размер изображения.");
-                    int buf_pos = h * bd.Stride;
-                    if (buf_pos + 24 > _grid_bmp.Length)
+                    int data_len = h * bd.Stride;
+                    if (data_len + GridHeader.GRID_HEADER_LEN > _grid_bmp.Length)
                         throw new Exception("Размер изображения превышает максимально допустимый.");
                     SPrn.WriteGridHeader(_grid_bmp,0, w, h, id, Path.GetFileName(path));
-                    Marshal.Copy(bd.Scan0, _grid_bmp, 24, buf_pos);
+                    Marshal.Copy(bd.Scan0, _grid_bmp, GridHeader.GRID_HEADER_LEN, data_len);
                     if (bmp.Palette.Entries[0].ToArgb() == Color.Black.ToArgb())
-                        for (int i = 0; i < buf_pos; i++)
-                            _grid_bmp[i + 24] ^= 0xFF;
+                        for (int i = 0; i < data_len; i++)
+                            _grid_bmp[i + GridHeader.GRID_HEADER_LEN] ^= 0xFF;
                 }
                 ret = true;
             }
@@ -790,7 +789,7 @@ namespace sprntool
         /// </summary>
         private Byte[] CompressGrid(Byte[] src)
         {
-            if (src[0] != 24)
+            if (src[0] != GridHeader.GRID_HEADER_LEN)
                 return null;
             int w = src[1];
             int h = src[2] * 8;
@@ -799,7 +798,7 @@ namespace sprntool
             List<Byte> ln = new List<byte>(w);
             List<Byte> last_ln = new List<byte>(w);
             int i;
-            for (i = 0; i < 24; i++)
+            for (i = 0; i < GridHeader.GRID_HEADER_LEN; i++)
                 dst.Add(src[i]);
             Byte current = 0;
             int i_curr = 0;
@@ -807,7 +806,7 @@ namespace sprntool
             int n_ln = 0;
             for (; i_curr < len; i_curr++)
             {
-                Byte c = src[i_curr + 24];
+                Byte c = src[i_curr + GridHeader.GRID_HEADER_LEN];
                 bool end_line = ((i_curr + 1) % w) == 0;
                 if (n == 0)
                 {
@@ -1066,7 +1065,7 @@ namespace sprntool
                         {
                             // Bytes 20..23 of the header are overwritten with the compressed
                             // payload length, excluding the 24-byte header.
-                            BitConverter.GetBytes(grid_data.Length - 24).CopyTo(grid_data, 20);
+                            BitConverter.GetBytes(grid_data.Length - GridHeader.GRID_HEADER_LEN).CopyTo(grid_data, 20);
                             // SortedList.Add throws on a duplicate id, and that exception is
                             // reported here as a read error.
                             _grids.Add(grid_id, grid_data);
@@ -1425,12 +1424,12 @@ namespace sprntool
         private bool IsLogData(Byte[] data)
         {
             bool is_log = false;
-            bool check_for_term = false;
+            bool after_esc = false;
             foreach (Byte b in data)
             {
-                if (check_for_term)
+                if (after_esc)
                 {
-                    if ((b == 'l') || (b == '`'))
+                    if ((b == SPrnCmd.SPRN_LOG) || (b == SPrnCmd.SPRN_LOG1))
                     {
                         is_log = true;
                         break;
@@ -1438,9 +1437,9 @@ namespace sprntool
                     else
                         break;
                 }
-                else if (b == 27)
+                else if (b == SPrnCmd.SPRN_ESC)
                 {
-                    check_for_term = true;
+                    after_esc = true;
                     continue;
                 }
                 else if (b != 0)
@@ -1667,7 +1666,7 @@ namespace sprntool
         {
             if (sb.Length > 0)
                 sb.AppendLine();
-            sb.AppendFormat("{0} {1:d2}", len == 4 ? "СТРАНИЦА" : "СЕКТОР", sector);
+            sb.AppendFormat("{0} {1:d2}", len == MifareMetrics.RFID_PAGE_SIZE_MUL ? "СТРАНИЦА" : "СЕКТОР", sector);
             if (SPrnCmd.StatusOK(status))
             {
                 sb.AppendLine();
@@ -1718,13 +1717,13 @@ namespace sprntool
         /// </summary>
         private Byte GetRfidType(Button btn)
         {
-            Byte ret = 0;
+            Byte ret = RfidType.UNKNOWN;
             if (Object.ReferenceEquals(btn, btnRfidReadM1K))
-                ret = 0x31;
+                ret = RfidType.MIFARE_1K;
             else if (Object.ReferenceEquals(btn, btnRfidReadM4K))
-                ret = 0x34;
+                ret = RfidType.MIFARE_4K;
             else if (Object.ReferenceEquals(btn, btnRfidReadMUL))
-                ret = 0x32;
+                ret = RfidType.MIFARE_ULTRALIGHT;
             return ret;
         }
 
@@ -1820,7 +1819,7 @@ namespace sprntool
         private void btnRfidRead_Click(object sender, EventArgs e)
         {
             _rfid_type = GetRfidType(sender as Button);
-            if (_rfid_type != 0)
+            if (_rfid_type != RfidType.UNKNOWN)
             {
                 int nr_sectors = MifareMetrics.GetNrSectors(_rfid_type);
                 if (_rfid_first_sector >= nr_sectors)
@@ -2140,7 +2139,7 @@ namespace sprntool
         /// </summary>
         private Bitmap DecompressGrid(Byte[] grid_data)
         {
-            if ((grid_data == null) || (grid_data.Length < 25))
+            if ((grid_data == null) || (grid_data.Length <= GridHeader.GRID_HEADER_LEN))
                 return null;
             GridHeader hdr = new GridHeader(grid_data, 0);
             int w = hdr.w * 8;
@@ -2154,13 +2153,13 @@ namespace sprntool
             int n_lines = 0;
             int i_rep = 1;
             DecompressState state = DecompressState.Regular;
-            for (int i = 24; i < grid_data.Length; i++)
+            for (int i = GridHeader.GRID_HEADER_LEN; i < grid_data.Length; i++)
             {
                 Byte b = grid_data[i];
                 switch (state)
                 {
                     case DecompressState.Regular:
-                        if (b == 27)
+                        if (b == CGR_ESC)
                             state = DecompressState.Esc;
                         else
                             ln[i_line++] = (byte)(b ^ 0xFF);
@@ -2223,7 +2222,7 @@ namespace sprntool
                         }
                         else
                         {
-                            i_rep = (int)b;
+                            i_rep = b;
                             // Marks the buffer as a full row so the block below writes the
                             // previous row i_rep times.
                             i_line = ln.Length;
@@ -2509,9 +2508,9 @@ namespace sprntool
             if (int.TryParse(item.Text, NumberStyles.None, null, out nr))
             {
                 Byte grid_id = GridHeader.NrToId(nr);
-                string path = item.SubItems[1].Text;
+                string name = item.SubItems[1].Text;
                 if (MessageBox.Show(this, String.Format("Вы действительно хотите удалить " +
-                    "из БПУ разметку {0}?", path), "Удаление разметки бланка",
+                    "из БПУ разметку {0}?", name), "Удаление разметки бланка",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question,
                     MessageBoxDefaultButton.Button2) == DialogResult.Yes)
                 {
@@ -2675,9 +2674,9 @@ namespace sprntool
         /// </summary>
         private Bitmap ExtractIcon(Byte[] icon_data)
         {
-            if ((icon_data == null) || (icon_data.Length < 25))
+            if ((icon_data == null) || (icon_data.Length <= IconHeader.ICON_HEADER_LEN))
                 return null;
-            for (int j = 24; j < icon_data.Length; j++)
+            for (int j = IconHeader.ICON_HEADER_LEN; j < icon_data.Length; j++)
                 icon_data[j] ^= 0xFF;
             IconHeader hdr = new IconHeader(icon_data, 0);
             int w = hdr.w * 8;
@@ -2685,7 +2684,7 @@ namespace sprntool
             Bitmap bmp = new Bitmap(w, h, PixelFormat.Format1bppIndexed);
             BitmapData bd = bmp.LockBits(new Rectangle(0, 0, w, h),
                 ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
-            Marshal.Copy(icon_data, 24, bd.Scan0, icon_data.Length - 24);
+            Marshal.Copy(icon_data, IconHeader.ICON_HEADER_LEN, bd.Scan0, icon_data.Length - IconHeader.ICON_HEADER_LEN);
             bmp.UnlockBits(bd);
             return bmp;
         }
